@@ -1,0 +1,13 @@
+namespace UniversalBeaconLibrary
+{
+    public enum HubBeaconStatus
+    {
+        StatusReady,
+        StatusConnecting,
+        StatusMirror,
+        StatusExtend,
+        StatusDisconnecting,
+        StatusDisconnected,
+        StatusNeedRestart
+    }
+}
