@@ -36,11 +36,13 @@ namespace WinDocker
         private System.Windows.Forms.MenuItem _exitMenuItem;
         private System.Windows.Forms.MenuItem _manualMenuItem;
         private DockerApi.StatusChangeCallback _statusChangeCallback;
+        private System.Timers.Timer _disconnectTimer;
 
         private bool _bInRefreshing;
         private int lastDeactivateTick;
         private bool lastDeactivateValid;
         private int _disconnectValueDefault = -75;
+        private int _disconnectValue;
         private const int WIDTH = 300;
         private const int HEIGHT = 478;
         private int countTime = 3;
@@ -202,6 +204,12 @@ namespace WinDocker
             _lidStatus = new LidStatus();
             // The lid setting is read once here and read again before each new connection.
             _lidStatusConfigure = ReadLidConfigureFromRegistry();
+            // Every second the connected hub's signal is checked on the UI thread, against the
+            // threshold read once here.
+            _disconnectValue = ReadDisconnectValueFromRegistry();
+            _disconnectTimer = new System.Timers.Timer(1000);
+            _disconnectTimer.Elapsed += (s, e) => Dispatcher.BeginInvoke(new Action(() => TimerAction(s, e)));
+            _disconnectTimer.Start();
         }
 
 		private void ManualMenuItem_Click(object sender, EventArgs e)
@@ -304,6 +312,8 @@ namespace WinDocker
                     });
                     Trace.WriteLine("DisplayConnection has been disconnected!");
                     beacon.Status = HubBeaconStatus.StatusDisconnected;
+                    // Only one hub is cast to at a time, so the RSSI timer has none left to watch.
+                    _connectedBeacon = null;
                     // Only the favorites row gets its template reset by hand; the other lists rely
                     // on their filters.
                     ListViewItem item = FavoriteBeaconListListView.ItemContainerGenerator.ContainerFromItem(beacon) as ListViewItem;
@@ -318,9 +328,9 @@ namespace WinDocker
             _lidStatus.AllowMonitorPowerdown();
         }
         /// <summary>
-        /// A timer tick checks the connected hub. Each tick where its RSSI is below -75, or where
-        /// it has left BeaconList, takes one from countTime. On reaching zero the hub is
-        /// disconnected and the count goes back to 3.
+        /// A timer tick checks the connected hub. Each tick where its RSSI is below the registry's
+        /// threshold (-75 by default), or where it has left BeaconList, takes one from countTime.
+        /// On reaching zero the hub is disconnected and the count goes back to 3.
         /// </summary>
         private void TimerAction(Object sender, ElapsedEventArgs e)
         {
@@ -329,7 +339,7 @@ namespace WinDocker
                 Trace.WriteLine($"connect beacon Rssi is {_connectedBeacon.RSSI} and contains {_beaconManager.BeaconList.Contains(_connectedBeacon)}");
                 // Ticks with a strong signal do not restore the count, so any three weak ticks
                 // while connected trigger the disconnect.
-                if (_connectedBeacon.RSSI < _disconnectValueDefault || _beaconManager.BeaconList.Contains(_connectedBeacon) == false)
+                if (_connectedBeacon.RSSI < _disconnectValue || _beaconManager.BeaconList.Contains(_connectedBeacon) == false)
                 {
                     countTime--;
                 }
@@ -876,6 +886,7 @@ namespace WinDocker
 
         void NotifyIcon_BalloonTipClicked(object sender, EventArgs e)
         {
+            DockerSysTrayIcon_OnClick(sender, e);
         }
 
         /// <summary>
