@@ -54,6 +54,9 @@ namespace WinDocker
         static LidStatus _lidStatus;
         const int WM_POWERBROADCAST = 0x0218;
 
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
+
         /// <summary>
         /// Every status change, button click and display-connection call below assumes this window
         /// is the only owner of the beacon list views and the tray icon.
@@ -126,7 +129,11 @@ namespace WinDocker
             {
                 if (_systrayIcon.Icon != null)
                 {
+                    // Icon.FromHandle does not own the handle, so the old one is destroyed here.
+                    System.Drawing.Icon oldIcon = _systrayIcon.Icon;
                     _systrayIcon.Icon = System.Drawing.Icon.FromHandle(WinDocker.Resources.wsh_line_512_new.GetHicon());
+                    DestroyIcon(oldIcon.Handle);
+                    oldIcon.Dispose();
                 }
 
             };
@@ -243,9 +250,11 @@ namespace WinDocker
                     }
                     else
                     {
-                        // This key is created with write access and is not disposed here.
-                        RegistryKey configKey = Registry.CurrentUser.CreateSubKey(AUTODISCONNECT_KEY_PATH, true);
-                        configKey.SetValue("DisconnectDistance", _disconnectValueDefault);
+                        // This key is created with write access.
+                        using (RegistryKey configKey = Registry.CurrentUser.CreateSubKey(AUTODISCONNECT_KEY_PATH, true))
+                        {
+                            configKey.SetValue("DisconnectDistance", _disconnectValueDefault);
+                        }
                         return _disconnectValueDefault;
 
                     }
@@ -277,8 +286,10 @@ namespace WinDocker
                     }
                     else
                     {
-                        RegistryKey configKey = Registry.CurrentUser.CreateSubKey(LIDCONFIGURE_KEY_PATH, true);
-                        configKey.SetValue("LidStatusDisconnectEnable", _lidStatusConfigure.ToString());
+                        using (RegistryKey configKey = Registry.CurrentUser.CreateSubKey(LIDCONFIGURE_KEY_PATH, true))
+                        {
+                            configKey.SetValue("LidStatusDisconnectEnable", _lidStatusConfigure.ToString());
+                        }
                         return _lidStatusConfigure;
 
                     }
@@ -389,13 +400,14 @@ namespace WinDocker
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
             int nVal = wParam.ToInt32();
-            // 0x10 is WM_CLOSE. All display connections are stopped and lid notifications
-            // unregistered before shutdown.
+            // 0x10 is WM_CLOSE. All display connections are stopped, lid notifications
+            // unregistered and the tray icon disposed before shutdown, as on Exit.
             if (msg == 0x10)
             {
                 Trace.WriteLine("WinDocker: Get Close message");
                 DockerApi.StopAllDisplayConnections();
                 _lidStatus.UnregisterLidEventNotifications();
+                _systrayIcon.Dispose();
                 System.Windows.Application.Current.Shutdown();
             }
 
@@ -617,7 +629,8 @@ namespace WinDocker
                 {
                     Trace.WriteLine("StatusCallback: Found target hub");
                     // A Ready report means the hub ended the session. It is stopped on this side
-                    // too, the reported error is shown, and the hub is marked Disconnected.
+                    // too, the reported error is shown, the hub is marked Disconnected, and, as in
+                    // DisconnectConnectedHub, the RSSI timer and lid handling let it go.
                     if (status == HubBeaconStatus.StatusReady)
                     {
                         Trace.WriteLine("StatusCallback: hub display connection is disconnected!");
@@ -626,6 +639,8 @@ namespace WinDocker
                         DockerApi.StopDisplayConnection(pBeacon.BlueToothAddress);
                         DisplayErrorMessage(error);
                         pBeacon.Status = HubBeaconStatus.StatusDisconnected;
+                        _connectedBeacon = null;
+                        _lidStatus.AllowMonitorPowerdown();
                         // Clearing and setting the template selector again forces every favorites
                         // row to pick its template anew for the new status.
                         this.FavoriteBeaconListListView.ItemTemplateSelector = null;
