@@ -399,7 +399,6 @@ namespace WinDocker
 
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            int nVal = wParam.ToInt32();
             // 0x10 is WM_CLOSE. All display connections are stopped, lid notifications
             // unregistered and the tray icon disposed before shutdown, as on Exit.
             if (msg == 0x10)
@@ -634,7 +633,6 @@ namespace WinDocker
                     if (status == HubBeaconStatus.StatusReady)
                     {
                         Trace.WriteLine("StatusCallback: hub display connection is disconnected!");
-                        HubBeaconStatus formerStatus = pBeacon.Status;
                         pBeacon.Status = HubBeaconStatus.StatusDisconnecting;
                         DockerApi.StopDisplayConnection(pBeacon.BlueToothAddress);
                         DisplayErrorMessage(error);
