@@ -70,8 +70,8 @@ namespace WinDocker
                 {
                     
                     var workingArea = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea;
-                    var hostVisable = this.IsVisible;
-                    if (hostVisable == true)
+                    var hostVisible = this.IsVisible;
+                    if (hostVisible == true)
                     {
                         // The window is hidden while it moves so it is not seen jumping, and shown
                         // again only if it was visible before.
@@ -86,7 +86,7 @@ namespace WinDocker
                         Top = workingArea.Bottom / (this.WpfDPI / 96) - ActualHeight;
                     }
 
-                    if (hostVisable == true)
+                    if (hostVisible == true)
                     {
                         Show();
                     }
@@ -744,10 +744,10 @@ namespace WinDocker
                 favoriteListItem.ContentTemplate = Resources["ConnectingHubBeaconTemplate"] as DataTemplate;
 			}
 
-            ListViewItem userDefineListItem = InActiveBeaconListListView.ItemContainerGenerator.ContainerFromItem(beacon) as ListViewItem;
-			if (userDefineListItem != null)
+            ListViewItem inactiveListItem = InActiveBeaconListListView.ItemContainerGenerator.ContainerFromItem(beacon) as ListViewItem;
+			if (inactiveListItem != null)
 			{
-                userDefineListItem.ContentTemplate = Resources["ConnectingHubBeaconTemplate"] as DataTemplate;
+                inactiveListItem.ContentTemplate = Resources["ConnectingHubBeaconTemplate"] as DataTemplate;
             }
             // The blocking start call runs on a worker, so the connecting animation keeps running.
             CastingError castingError = await Task.Run(()=> DockerApi.StartDisplayConnection(beacon.BlueToothAddress, outputMode));
@@ -918,19 +918,19 @@ namespace WinDocker
         {
             // The hub comes from the clicked checkbox's row. IsChecked is the state after the
             // click, so checked means add.
-            var test = (e.OriginalSource as System.Windows.Controls.CheckBox).DataContext as HubBeacon;
-            if (test != null)
+            var beacon = (e.OriginalSource as System.Windows.Controls.CheckBox).DataContext as HubBeacon;
+            if (beacon != null)
             {
                 if ((sender as System.Windows.Controls.CheckBox).IsChecked == true)
                 {
-                    if (!(_beaconManager.AddFavorite(test)))
+                    if (!(_beaconManager.AddFavorite(beacon)))
                     {
                         MessageBox.Show(WinDocker.Properties.Resources.FavoritesAddError, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                 }
                 else
                 {
-                    if (!_beaconManager.DeleteFavorite(test))
+                    if (!_beaconManager.DeleteFavorite(beacon))
                     {
                         MessageBox.Show(WinDocker.Properties.Resources.FavoritesRemoveError, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     }
