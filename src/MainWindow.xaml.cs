@@ -330,7 +330,7 @@ namespace WinDocker
                     ListViewItem item = FavoriteBeaconListListView.ItemContainerGenerator.ContainerFromItem(beacon) as ListViewItem;
                     if (item != null)
                     {
-                        item.ContentTemplate = (this.Resources["HubBeaconTemplate"] as DataTemplate);
+                        item.ContentTemplate = this.Resources["HubBeaconTemplate"] as DataTemplate;
                     }
                 }
             }
@@ -517,7 +517,7 @@ namespace WinDocker
             // DataContext is the HubBeacon bound to the row template that holds this button.
             if (button.DataContext != null)
             {
-                HubBeacon beacon = (button.DataContext) as HubBeacon;
+                HubBeacon beacon = button.DataContext as HubBeacon;
                 DisconnectConnectedHub(beacon);
                 this.InActiveBeaconListListView.UnselectAll();
                 this.FavoriteBeaconListListView.UnselectAll();
@@ -537,7 +537,7 @@ namespace WinDocker
 					return;
 				}
 
-				HubBeacon beacon = (button.DataContext) as HubBeacon;
+				HubBeacon beacon = button.DataContext as HubBeacon;
                 if (beacon != null)
                 {
                     await StartDisplayConnectionAsync(beacon, DockerApi.DisplayOutputMode.Mirror);
@@ -556,7 +556,7 @@ namespace WinDocker
             ListViewItem listViewItem = sender as ListViewItem;
             if (listViewItem != null && listViewItem.IsSelected == true)
             {
-                if (listViewItem.ContentTemplate != Resources[("HubBeaconSelectedTemplate")] as DataTemplate)
+                if (listViewItem.ContentTemplate != Resources["HubBeaconSelectedTemplate"] as DataTemplate)
                 {
                     var beacon = listViewItem.DataContext as HubBeacon;
                     if (beacon != null && beacon.Status == HubBeaconStatus.StatusReady)
@@ -834,7 +834,7 @@ namespace WinDocker
                 Hide();
                 Left = 0;
                 Top = 0;
-                HubBeacon beacon = (button.DataContext) as HubBeacon;
+                HubBeacon beacon = button.DataContext as HubBeacon;
                 if (beacon != null)
                 {
                     await StartDisplayConnectionAsync(beacon, DockerApi.DisplayOutputMode.Extend);                    
@@ -923,7 +923,7 @@ namespace WinDocker
             {
                 if ((sender as System.Windows.Controls.CheckBox).IsChecked == true)
                 {
-                    if (!(_beaconManager.AddFavorite(beacon)))
+                    if (!_beaconManager.AddFavorite(beacon))
                     {
                         MessageBox.Show(WinDocker.Properties.Resources.FavoritesAddError, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     }
