@@ -399,15 +399,11 @@ namespace WinDocker
 
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            // 0x10 is WM_CLOSE. All display connections are stopped, lid notifications
-            // unregistered and the tray icon disposed before shutdown, as on Exit.
+            // 0x10 is WM_CLOSE. The app shuts down as on Exit.
             if (msg == 0x10)
             {
                 Trace.WriteLine("WinDocker: Get Close message");
-                DockerApi.StopAllDisplayConnections();
-                _lidStatus.UnregisterLidEventNotifications();
-                _systrayIcon.Dispose();
-                System.Windows.Application.Current.Shutdown();
+                ExitMenuItem_Click(this, EventArgs.Empty);
             }
 
             else if (_lidStatusConfigure && msg == WM_POWERBROADCAST)
